@@ -642,7 +642,7 @@ namespace BelneVel.KCPKeyHandling
 					case KcpKeys.Six_63d_Zn:
 						int val = this.KeyCode - KcpKeys.Three_63d_Xp;
 						this.SetIndex((val >> 1) + 1);
-						this.SetPlusKey((val & 0x01) == 1);
+						this.SetPlusKey((val & 0x01) == 0);
 						break;
 
 					case KcpKeys.Three_mkB:
