@@ -212,8 +212,8 @@ namespace BelneVel.KCPKeyHandling
 					// Ausführlicherer Struktur füllen und testen
 					SafeNativeMethods.KBDLLHOOKSTRUCT kbs = (SafeNativeMethods.KBDLLHOOKSTRUCT) Marshal.PtrToStructure(hs, typeof(SafeNativeMethods.KBDLLHOOKSTRUCT));
 
-					// Die Taste mit vkCode 147 wird immer an die nativen Key-Events weitergereicht.
-					if (FilterKey(kbs) && kbs.vkCode != 147)
+					// Die Sicherheitstaste wird immer an die nativen Key-Events weitergereicht.
+					if (FilterKey(kbs) && kbs.vkCode != (int)KcpKeys.KeySafety)
 					{
 						return 1;
 					}
