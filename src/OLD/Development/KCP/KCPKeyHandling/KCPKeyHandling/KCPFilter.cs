@@ -425,9 +425,7 @@ namespace BelneVel.KCPKeyHandling
 		{
 			object val = this.keyState[key];
 
-			bool isKeyUp = (val != null) ? (bool) val : true;
-
-			return isKeyUp;
+			return (val != null) ? (bool) val : true;
 		}
 
 		private void ReleaseKeys(KcpKeyFilters released)
